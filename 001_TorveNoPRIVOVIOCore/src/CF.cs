@@ -354,12 +354,12 @@ namespace TorveNo.PRIVOVIO.Core
         /// <summary>
         /// Create Button
         /// </summary>
-        public static Button CreateButton(string Id, string text)
+        public static Button CreateButton(string AutomationId, string Text)
         {
             return new Button()
             {
-                AutomationId = Id,            
-                Text = text,
+                AutomationId = AutomationId,            
+                Text = Text,
                 HeightRequest=50,                
                 TextColor=Color.White,
                 BackgroundColor=Lib.ThemeColour
@@ -415,7 +415,7 @@ namespace TorveNo.PRIVOVIO.Core
         /// <summary>
         /// Create Label
         /// </summary>
-        public static Label CreateLabel(string Id, string text, TextAlignment align= TextAlignment.Start, FontAttributes attributes= FontAttributes.None)
+        public static Label CreateLabel(string Id, string text = "", TextAlignment align= TextAlignment.Start, FontAttributes attributes= FontAttributes.None)
         {
             return new Label()
             {

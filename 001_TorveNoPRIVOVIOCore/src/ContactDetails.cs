@@ -33,7 +33,7 @@ namespace TorveNo.PRIVOVIO.Core
         {
             // Hide the hamburger menu.
 
-            ((FlyoutPage)Main).IsGestureEnabled = false;
+            ((FlyoutPage)Lib.Main).IsGestureEnabled = false;
 
             this.Title = AppTitle;
 
@@ -276,7 +276,7 @@ namespace TorveNo.PRIVOVIO.Core
 
             // Restore the hamburger menu.
 
-            ((FlyoutPage)Main).IsGestureEnabled = true;
+            ((FlyoutPage)Lib.Main).IsGestureEnabled = true;
 
             // The save runs without being awaited; the page can be gone before it finishes, and
             // its failures are only logged.

@@ -246,7 +246,7 @@ namespace TorveNo.PRIVOVIO.Core
 
         #region Device Specifc Functions
 
-        public static  double FontSize(NamedSize size)
+        public static  double FontSize(NamedSize size = NamedSize.Default)
         {
 
             // On screens taller than 900, Default and Small map to Medium and Medium maps to

@@ -7,11 +7,8 @@ using SQLite;
 using Android;
 using Xamarin.Forms;
 using Android.App;
-using Android.Content;
 using Android.OS;
 using Android.Runtime;
-using Android.Views;
-using Android.Widget;
 namespace TorveNo.PRIVOVIO.Droid.Connection
 {
     /// <summary>

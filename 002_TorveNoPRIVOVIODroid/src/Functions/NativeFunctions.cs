@@ -2,16 +2,12 @@ using System;
 using System.IO;
 using System.Threading.Tasks;
 using TorveNo.PRIVOVIO.Core;
-using TorveNo.PRIVOVIO.Core.DB;
+using static TorveNo.PRIVOVIO.Core.DB;
 using Android;
 using Xamarin.Forms;
 using Android.App;
-using Android.Content;
 using Android.OS;
 using Android.Runtime;
-using Android.Views;
-using Android.Widget;
-using Android.Media;
 
 namespace TorveNo.PRIVOVIO.Droid.Functions
 {
