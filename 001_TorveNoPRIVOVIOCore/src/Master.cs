@@ -18,6 +18,7 @@ namespace TorveNo.PRIVOVIO.Core
 			// ContentPage with a parameterless constructor.
 			menuItems.Add(new MenuItem { Title = "Home", SubTitle = "Home / Information", IconSource = "menu_home.png", TargetType = typeof(Home) });
 			menuItems.Add(new MenuItem { Title = "Scanner", SubTitle = "Scan new contacts", IconSource = "menu_scanner.png", TargetType = typeof(Scanner) });
+			menuItems.Add(new MenuItem { Title = "Contacts", SubTitle = "Scanned contacts", IconSource = "menu_contacts.png", TargetType = typeof(Contacts) });
 			menuItems.Add(new MenuItem { Title = "Stats", SubTitle = "Graphical dashboard", IconSource = "menu_stats.png", TargetType = typeof(Stats) });
 			menuItems.Add(new MenuItem { Title = "Settings", SubTitle = "Application options", IconSource = "menu_settings.png", TargetType = typeof(Settings) });
 			menuItems.Add(new MenuItem { Title = "About", SubTitle = "About us and this app", IconSource = "menu_about.png", TargetType = typeof(About) });

@@ -51,6 +51,7 @@ namespace Xamarin.Forms.Platform.Android
         internal static void Refresh()
         {
             if (Application?.MainPage == null) return;
+            foreach (Page p in Chain()) p.IsPlatformEnabled = true;
             Page current = Visible(false);
             if (current != _Current)
             {
@@ -179,7 +180,7 @@ namespace Xamarin.Forms.Platform.Android
 
         private static object Owner(string kind, string key)
         {
-            return _Targets.FirstOrDefault(t => t.Kind == kind && t.Key == key).Owner;
+            return _Targets.FirstOrDefault(t => t.Kind == kind && string.Equals(t.Key, key, StringComparison.OrdinalIgnoreCase)).Owner;
         }
 
         /// <summary>
@@ -211,7 +212,7 @@ namespace Xamarin.Forms.Platform.Android
         private static string Render(List<(string, string, object, object)> targets)
         {
             var lines = new List<string>();
-            string toolbar = string.Join(" ", Chain().SelectMany(p => p.ToolbarItems).Select(i => "{" + i.IconImageSource + "}"));
+            string toolbar = string.Join(" ", Chain().SelectMany(p => p.ToolbarItems).Select(i => "{" + (i.IconImageSource as FileImageSource)?.File + "}"));
             if (toolbar != "") lines.Add("toolbar " + toolbar);
             if (Visible(true) is ContentPage page) Render(page.Content, lines, targets, null);
             lock (_Alerts)
@@ -230,7 +231,7 @@ namespace Xamarin.Forms.Platform.Android
             {
                 case Label label:
                     string text = OneLine(label.Text);
-                    if (text == "" && ColourName(label.BackgroundColor) is string colour) text = colour;
+                    if (text == "" && owner != null && ColourName(label.BackgroundColor) is string colour) text = colour;
                     if (text == "") return;
                     if (label.GestureRecognizers.Count > 0) { Tap(targets, v, id, label.Text); text = "<" + (id ?? label.Text) + "> " + text; }
                     lines.Add(text);
@@ -265,8 +266,10 @@ namespace Xamarin.Forms.Platform.Android
                         Cell cell = list.TemplatedItems[i];
                         var row = new List<string>();
                         if (cell is ViewCell vc) Render(vc.View, row, targets, list);
-                        string number = (targets.Count(t => t.Item1 == "row") + 1).ToString();
+                        string number = (targets.Where(t => t.Item1 == "row").Select(t => t.Item3).Distinct().Count() + 1).ToString();
                         targets.Add(("row", number, cell, list));
+                        string first = (cell as ViewCell)?.View?.LogicalChildrenDescendants().OfType<Label>().Select(l => l.Text).FirstOrDefault(t => !string.IsNullOrEmpty(t));
+                        if (first != null) targets.Add(("row", first, cell, list));
                         lines.Add(number + ". " + string.Join("  ", row));
                     }
                     return;
@@ -304,7 +307,7 @@ namespace Xamarin.Forms.Platform.Android
 
         private static string OneLine(string text)
         {
-            return Regex.Replace(text ?? "", @"\s*[\r\n]+\s*", " / ").Trim();
+            return Regex.Replace(text ?? "", @"\s*[\r\n]+\s*", " / ").Trim(' ', '/');
         }
 
         private static string ColourName(Color c)
