@@ -67,7 +67,7 @@ namespace TorveNo.PRIVOVIO.Tests
             p.StandardInput.Close();
             if (!p.WaitForExit(180000)) p.Kill(true);
             string screen = output.Result;
-            Assert.DoesNotContain("! ", screen);
+            Assert.DoesNotContain("!! ", screen);
             return screen;
         }
 

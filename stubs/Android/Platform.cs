@@ -36,7 +36,7 @@ namespace Xamarin.Forms.Platform.Android
                 if (_Queue.TryTake(out Action work, 100))
                 {
                     try { work(); }
-                    catch (Exception ex) { Console.WriteLine("! UI thread: " + ex); }
+                    catch (Exception ex) { Console.WriteLine("!! UI thread: " + ex); }
                 }
                 if (_Queue.Count == 0) Screen.Refresh();
             }

@@ -83,7 +83,7 @@ namespace Xamarin.Forms.Platform.Android
                 if (line == "" || line.StartsWith("#")) continue;
                 Console.WriteLine("> " + line);
                 string[] parts = line.Split(new[] { ' ' }, 2);
-                if (!Execute(parts[0], parts.Length > 1 ? parts[1] : "")) Console.WriteLine("! not on screen: " + line);
+                if (!Execute(parts[0], parts.Length > 1 ? parts[1] : "")) Console.WriteLine("!! not on screen: " + line);
             }
             DateTime end = DateTime.Now + Timeout;
             while (DateTime.Now - _Changed < TimeSpan.FromSeconds(1.5) && DateTime.Now < end) Thread.Sleep(100);
@@ -156,7 +156,7 @@ namespace Xamarin.Forms.Platform.Android
                     Back();
                     return true;
             }
-            Console.WriteLine("! unknown command: " + verb);
+            Console.WriteLine("!! unknown command: " + verb);
             return true;
         }
 
