@@ -21,6 +21,7 @@ namespace TorveNo.PRIVOVIO.Tests
     {
         public readonly string Home = Directory.CreateTempSubdirectory("torveno").FullName;
         public string ServiceUrl = "http://127.0.0.1:9/";
+        public bool PassCode = true;
 
         public string Db => Path.Combine(Home, "TorveNo.db");
 
@@ -32,7 +33,7 @@ namespace TorveNo.PRIVOVIO.Tests
             using var db = new SQLiteConnection(Db, false);
             db.CreateTables<DBVersion, AppConfig, Licence, Contact, ScanLog>();
             db.Insert(new DBVersion { Num = 3 });
-            db.Insert(new AppConfig { PassCode = "1234" });
+            if (PassCode) db.Insert(new AppConfig { PassCode = "1234" });
             foreach (object row in rows) db.Insert(row);
             return this;
         }
@@ -67,6 +68,7 @@ namespace TorveNo.PRIVOVIO.Tests
             p.StandardInput.Close();
             if (!p.WaitForExit(180000)) p.Kill(true);
             string screen = output.Result;
+            File.WriteAllText(Path.Combine(Home, "screen.txt"), screen);
             Assert.DoesNotContain("!! ", screen);
             return screen;
         }

@@ -107,11 +107,11 @@ namespace TorveNo.PRIVOVIO.Core
                             else if (Device.RuntimePlatform == "Android")
                                 Device.OpenUri(new Uri("https://play.google.com/store/apps/details?id=YOUR_PACKAGE_ID"));
                         }
-
-                        // The counter is raised whether the user accepts or declines, so the
-                        // prompt is not shown again straight away.
-                        UpdateMsgCount += 1;
                     }
+
+                    // The counter is raised on every reply that reports an update, so the prompt
+                    // comes back once every ReminderInterval replies.
+                    UpdateMsgCount += 1;
                 }
             }
             catch (Exception ex)
