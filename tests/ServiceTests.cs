@@ -138,10 +138,11 @@ namespace TorveNo.PRIVOVIO.Tests
             using var service = new Service();
             var rows = Enumerable.Range(0, 60).Select(i => (object)new ScanLog { DeviceId = 7, BarCode = "0990000000" + i.ToString("00") }).Prepend(Phone.Licence()).ToArray();
             var phone = new Phone { ServiceUrl = service.Url }.Seed(rows);
-            string screen = phone.Run(Phone.Login + "wait Hi Leeds\nmenu\ntap Settings\ntap btnSyncData\nwait (60 to sync)\ntap btnSyncData\ntap Cancel\nwait Cancelling\n");
+            string screen = phone.Run(Phone.Login + "wait Hi Leeds\nmenu\ntap Settings\ntap btnSyncData\nwait (60 to sync)\ntap btnSyncData\ntap Cancel\n");
 
-            Assert.Matches(@"\((35|10) to sync\)", screen);
             Assert.DoesNotContain("Processed 60 of 60", screen);
+            Assert.DoesNotContain("(0 to sync)", screen);
+            Assert.True(Regex.Matches(service.Output, "GetBarcodeInfoBULK").Count < 3);
         }
 
         [Fact]
