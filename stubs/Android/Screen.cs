@@ -89,7 +89,7 @@ namespace Xamarin.Forms.Platform.Android
             while (DateTime.Now - _Changed < TimeSpan.FromSeconds(1.5) && DateTime.Now < end) Thread.Sleep(100);
         }
 
-        public static bool Execute(string verb, string arg)
+        private static bool Execute(string verb, string arg)
         {
             DateTime end = DateTime.Now + Timeout;
             while (true)
