@@ -31,7 +31,7 @@ namespace Xamarin.Forms.Platform.Android
         private static Page _Current;
         private static string _Printed = "";
         private static DateTime _Changed = DateTime.Now;
-        private static List<(string Kind, string Key, object Target, object Owner)> _Targets = new List<(string, string, object, object)>();
+        private static List<(string Kind, string Key, object Target)> _Targets = new List<(string, string, object)>();
 
         public static Application Application { get; private set; }
 
@@ -59,7 +59,7 @@ namespace Xamarin.Forms.Platform.Android
                 _Current = current;
                 current?.SendAppearing();
             }
-            var targets = new List<(string, string, object, object)>();
+            var targets = new List<(string, string, object)>();
             string text = Render(targets);
             _Targets = targets;
             if (text != _Printed)
@@ -127,7 +127,7 @@ namespace Xamarin.Forms.Platform.Android
                     else if (target is View view) foreach (TapGestureRecognizer g in view.GestureRecognizers.OfType<TapGestureRecognizer>()) g.SendTapped(view);
                     else if (target is Cell cell)
                     {
-                        ListView list = (ListView)Owner("row", arg);
+                        ListView list = (ListView)cell.Parent;
                         list.NotifyRowTapped(list.TemplatedItems.GetGlobalIndexOfItem(cell.BindingContext), cell);
                     }
                     return target != null;
@@ -178,11 +178,6 @@ namespace Xamarin.Forms.Platform.Android
             return _Targets.FirstOrDefault(t => t.Kind == kind && string.Equals(t.Key, key, StringComparison.OrdinalIgnoreCase)).Target;
         }
 
-        private static object Owner(string kind, string key)
-        {
-            return _Targets.FirstOrDefault(t => t.Kind == kind && string.Equals(t.Key, key, StringComparison.OrdinalIgnoreCase)).Owner;
-        }
-
         /// <summary>
         /// The pages from MainPage down to the visible one.
         /// </summary>
@@ -209,7 +204,7 @@ namespace Xamarin.Forms.Platform.Android
             return Chain(withMenu).Last();
         }
 
-        private static string Render(List<(string, string, object, object)> targets)
+        private static string Render(List<(string, string, object)> targets)
         {
             var lines = new List<string>();
             string toolbar = string.Join(" ", Chain().SelectMany(p => p.ToolbarItems).Select(i => "{" + (i.IconImageSource as FileImageSource)?.File + "}"));
@@ -223,7 +218,7 @@ namespace Xamarin.Forms.Platform.Android
             return string.Join(Environment.NewLine, lines) + Environment.NewLine;
         }
 
-        private static void Render(View v, List<string> lines, List<(string, string, object, object)> targets, object owner)
+        private static void Render(View v, List<string> lines, List<(string, string, object)> targets, object owner)
         {
             if (v == null || !v.IsVisible) return;
             string id = v.AutomationId;
@@ -246,7 +241,7 @@ namespace Xamarin.Forms.Platform.Android
                     lines.Add("[" + (id ?? button.Text) + "] " + button.Text);
                     return;
                 case InputView input:
-                    targets.Add(("entry", id, v, owner));
+                    targets.Add(("entry", id, v));
                     string value = input is Entry e && e.IsPassword ? new string('*', (input.Text ?? "").Length) : input.Text;
                     lines.Add(id + " = " + OneLine(value));
                     return;
@@ -267,9 +262,9 @@ namespace Xamarin.Forms.Platform.Android
                         var row = new List<string>();
                         if (cell is ViewCell vc) Render(vc.View, row, targets, list);
                         string number = (targets.Where(t => t.Item1 == "row").Select(t => t.Item3).Distinct().Count() + 1).ToString();
-                        targets.Add(("row", number, cell, list));
+                        targets.Add(("row", number, cell));
                         string first = (cell as ViewCell)?.View?.LogicalChildrenDescendants().OfType<Label>().Select(l => l.Text).FirstOrDefault(t => !string.IsNullOrEmpty(t));
-                        if (first != null) targets.Add(("row", first, cell, list));
+                        if (first != null) targets.Add(("row", first, cell));
                         lines.Add(number + ". " + string.Join("  ", row));
                     }
                     return;
@@ -292,17 +287,17 @@ namespace Xamarin.Forms.Platform.Android
             }
         }
 
-        private static void Join(IEnumerable<View> views, List<string> lines, List<(string, string, object, object)> targets, object owner)
+        private static void Join(IEnumerable<View> views, List<string> lines, List<(string, string, object)> targets, object owner)
         {
             var row = new List<string>();
             foreach (View child in views) Render(child, row, targets, owner);
             if (row.Count > 0) lines.Add(string.Join("  ", row));
         }
 
-        private static void Tap(List<(string, string, object, object)> targets, View v, string id, string text)
+        private static void Tap(List<(string, string, object)> targets, View v, string id, string text)
         {
-            if (id != null) targets.Add(("tap", id, v, null));
-            if (text != null) targets.Add(("tap", text, v, null));
+            if (id != null) targets.Add(("tap", id, v));
+            if (text != null) targets.Add(("tap", text, v));
         }
 
         private static string OneLine(string text)
