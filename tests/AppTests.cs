@@ -50,7 +50,7 @@ namespace TorveNo.PRIVOVIO.Tests
                 "menu\ntap Settings\nwait Reset App\nmenu\ntap About\nwait TorveNo product\ntap lnkPrivovio\ntap lnkEmail\nmenu\ntap Home\nwait Licence:\n");
 
             Assert.Contains("Licence:  PRV-1001", screen);
-            Assert.Contains("Event:  LeedsSpring", screen);
+            Assert.Contains("Event:  Leeds Spring", screen);
             Assert.Contains("You have 1 unsynchronised contacts!", screen);
             Assert.Contains("open http://www.privovio.example/", screen);
             Assert.Contains("open mailto:info@d2isystems.example", screen);
@@ -110,14 +110,12 @@ namespace TorveNo.PRIVOVIO.Tests
         }
 
         [Fact]
-        public void VersionOneDatabaseIsUpgradedOverTwoStarts()
+        public void VersionOneDatabaseIsUpgradedToThreeOnItsFirstStart()
         {
             var phone = new Phone();
             phone.Query(db => { db.CreateTables<DBVersion, Licence, Contact>(); return db.Insert(new DBVersion { Num = 1 }); });
             phone.Run("wait create a 4 digit\n");
-            Assert.Equal(2, phone.Query(db => db.Table<DBVersion>().First().Num));
-            phone.Run("wait create a 4 digit\n");
-            Assert.Equal(3, phone.Query(db => db.Table<DBVersion>().First().Num));
+            Assert.Equal(3, phone.Query(db => db.Table<DBVersion>().Single().Num));
             Assert.Equal(0, phone.Query(db => db.Table<ScanLog>().Count()));
         }
     }

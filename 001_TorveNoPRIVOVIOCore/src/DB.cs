@@ -29,8 +29,18 @@ namespace TorveNo.PRIVOVIO.Core
             DB.Credentials = new Credentials();
             DB.Qualifiers = XDocument.Parse(e.Qualifiers);
             // The selection and sync run fire and forget, so this method returns before they
-            // finish, and their exceptions are not seen by the caller.
-            _ = Task.Run(async () => await SelectEvent());
+            // finish; their exceptions go to the log.
+            _ = Task.Run(async () =>
+            {
+                try
+                {
+                    await SelectEvent();
+                }
+                catch (Exception ex)
+                {
+                    Lib.WriteToLog("DB.SetVariables", ex.Source, ex.Message);
+                }
+            });
         }
 
         public static async Task SelectEvent()

@@ -198,9 +198,9 @@ namespace TorveNo.PRIVOVIO.Core
                 grid.Children.Add(CF.CreateLabel("lblHome4", DB.Licence.DeviceIdentity()), 1, 1);
 
                 grid.Children.Add(CF.CreateLabel("lblHome5", "Event: ", TextAlignment.Start, FontAttributes.Bold), 0, 2);
-                // Strips the exact phrase including its surrounding spaces, so the two words
-                // either side are joined with no space between them.
-                grid.Children.Add(CF.CreateLabel("lblHome6", DB.Licence.EventName.Replace(" higher education exhibition ", "")), 1, 2);
+                // Strips the exact phrase including its surrounding spaces, leaving one space
+                // between the two words either side.
+                grid.Children.Add(CF.CreateLabel("lblHome6", DB.Licence.EventName.Replace(" higher education exhibition ", " ")), 1, 2);
                 grid.Children.Add(CF.CreateLabel("lblHome7", "Dates: ", TextAlignment.Start, FontAttributes.Bold), 0, 3);
                 grid.Children.Add(CF.CreateLabel("lblHome8", DB.Licence.EventDates), 1, 3);
 
@@ -356,10 +356,9 @@ namespace TorveNo.PRIVOVIO.Core
 				var overlay = new ZXing.Net.Mobile.Forms.ZXingDefaultOverlay();
 
 				#region scanner overlay control
-				// Options and overlay are configured on the main thread, but this call only queues
-				// the work. The scanner page below is built from these same objects without
-				// waiting for it to finish.
-				Device.BeginInvokeOnMainThread(() =>
+				// Options and overlay are configured on the main thread, and the scanner page below
+				// is built from these same objects once that work has finished.
+				await Device.InvokeOnMainThreadAsync(() =>
 				{
 					options.TryHarder = Lib.AppConfig.TryHarder;
 
@@ -496,20 +495,17 @@ namespace TorveNo.PRIVOVIO.Core
 					// retried the next time the same barcode is scanned online.
 					await DB.Con.Insert(contact); //save it so there's a pk - after sync it can then be updated
 
-					// When offline, execution falls through with the undownloaded contact and
-					// ScanCount is not incremented. The displayed count therefore lags until
-					// LoadData recounts rows on the next page construction.
+					// ScanCount goes up for every new contact row, downloaded or not, as LoadData
+					// counts them. Rescans of an existing contact never change it. When offline,
+					// execution falls through with the undownloaded contact.
+					ScanCount++;
+
 					if (Lib.IsConnected())
 					{
-						if (await contact.Download(false)) //got it!
-						{
-							// ScanCount goes up only for a new contact that downloaded
-							// successfully. Rescans of an existing contact never change it.
-							ScanCount++;
-						}
-						else
+						if (!await contact.Download(false)) //didn't get it
 						{
 							Lib.HideBusy(Content);
+							DisplayRecord();
 							// The message depends on status text left in Lib.LastScanStatus by the
 							// failed Download call. The contact row stays saved even when this
 							// error is shown.

@@ -41,9 +41,9 @@ namespace TorveNo.PRIVOVIO.Core
             bool connected = CrossConnectivity.Current.IsConnected;
             if (HasInternet != connected)
             {
-                // Refresh runs in the background only when the cached flag differs from the live
-                // state, so this returns the live value even before HasInternet catches up.
-                Task.Run(async () => { await ConnectivityChanged(); });
+                // Refresh is queued on the main thread only when the cached flag differs from the
+                // live state, so this returns the live value even before HasInternet catches up.
+                Device.BeginInvokeOnMainThread(async () => { await ConnectivityChanged(); });
             }
             return connected;
         }
@@ -52,19 +52,26 @@ namespace TorveNo.PRIVOVIO.Core
         {
             HasInternet = CrossConnectivity.Current.IsConnected;
 
-            // The first toolbar item on Main is treated as the connectivity indicator, so its icon
-            // is swapped here.
-            ToolbarItem ti = Main.ToolbarItems[0];
-
-            if (HasInternet)
+            try
             {
-                 ti.Icon = "connection.png";
+                // The first toolbar item on Main is treated as the connectivity indicator, so its
+                // icon is swapped here; callers run this on the main thread.
+                ToolbarItem ti = Main.ToolbarItems[0];
 
-                 await DB.SyncContacts();
+                if (HasInternet)
+                {
+                     ti.Icon = "connection.png";
+
+                     await DB.SyncContacts();
+                }
+                else
+                {
+                    ti.Icon = "no_connection.png";
+                }
             }
-            else
+            catch (Exception ex)
             {
-                ti.Icon = "no_connection.png";
+                Lib.WriteToLog("Lib.ConnectivityChanged", ex.Source, ex.Message);
             }
         }
 

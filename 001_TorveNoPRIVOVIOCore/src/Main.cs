@@ -49,7 +49,7 @@ namespace TorveNo.PRIVOVIO.Core
 			};
 
 			// Check current status.
-			Task.Run(async () => { await Lib.ConnectivityChanged(); });
+			Device.BeginInvokeOnMainThread(async () => { await Lib.ConnectivityChanged(); });
 
 			// If we're on UWP, show the menu as a popover.
 			if (Device.RuntimePlatform == "UWP")

@@ -97,7 +97,10 @@ namespace TorveNo.PRIVOVIO.Core
 
             await DB.Con.Connection().CreateTableAsync<DBVersion>();
 
-            await DB.Con.Insert(new DBVersion());
+            // The same row goes back in as version 2, so the version 3 step follows on this start.
+            version.Num = 2;
+
+            await DB.Con.Insert(version);
         }
 
         private async Task ProcessV3Update(DBVersion version)

@@ -142,9 +142,9 @@ namespace TorveNo.PRIVOVIO.Core
                     StackLayout row = new StackLayout() { Orientation = StackOrientation.Horizontal };
                     row.Children.Add(new Label() { WidthRequest = 10, HeightRequest = 10, BackgroundColor = Color.FromHex(colours[i]), FontSize = Lib.FontSize(NamedSize.Default), Margin = new Thickness(5) });
                     // Percentages are of all contacts, not of the charted slices, so they need not
-                    // add up to 100; for 3 of 12 contacts it shows "25%". With no contacts the
-                    // division gives NaN.
-                    row.Children.Add(new Label() { FontSize = Lib.FontSize(NamedSize.Default), Text = items[i].Name + " - " + items[i].Value.ToString() + " (" + string.Format("{0:0.##}", ((double)items[i].Value / (double)contacts.Count) * 100) + "%)" });
+                    // add up to 100; for 3 of 12 contacts it shows "25%". With no contacts it
+                    // shows "0%".
+                    row.Children.Add(new Label() { FontSize = Lib.FontSize(NamedSize.Default), Text = items[i].Name + " - " + items[i].Value.ToString() + " (" + string.Format("{0:0.##}", contacts.Count == 0 ? 0 : ((double)items[i].Value / (double)contacts.Count) * 100) + "%)" });
                     key.Children.Add(row);
                 }
                 OxyPlot.PlotModel chartModel = new OxyPlot.PlotModel();

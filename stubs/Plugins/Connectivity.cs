@@ -1,5 +1,6 @@
 // Stand-in for Plugin.Connectivity (Xam.Plugin.Connectivity), which is not served here: the device's
-// network state is this machine's, and a real change of it raises ConnectivityChanged.
+// network state is this machine's, and a real change of it raises ConnectivityChanged on the main
+// thread, as the device's broadcast does.
 using System;
 using System.Net.NetworkInformation;
 using Plugin.Connectivity.Abstractions;
@@ -32,7 +33,7 @@ namespace Plugin.Connectivity
                 bool now = IsConnected;
                 if (now == _Last) return;
                 _Last = now;
-                ConnectivityChanged?.Invoke(this, new ConnectivityChangedEventArgs { IsConnected = now });
+                Xamarin.Forms.Device.BeginInvokeOnMainThread(() => ConnectivityChanged?.Invoke(this, new ConnectivityChangedEventArgs { IsConnected = now }));
             };
         }
 
